@@ -37,6 +37,22 @@ namespace COMSVCSLib
 		public uint m_cCallsFailed;
 	}
 
+	[ComImport, Guid("BACEDF4D-74AB-11D0-B162-00AA00BA3258"), TypeIdentifier]
+	public interface COMEvents
+	{
+		/// <summary>
+		/// GetProcessID is the fifth slot after IDispatch, so the four members before it are
+		/// declared to keep it there.
+		/// </summary>
+		string PackageName { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+		string PackageGuid { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+		[MethodImpl(MethodImplOptions.InternalCall)]
+		void PostEvent([In, MarshalAs(UnmanagedType.Struct)] ref object vEvent);
+		bool FireEvents { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+		[MethodImpl(MethodImplOptions.InternalCall)]
+		int GetProcessID();
+	}
+
 	[ComImport, Guid("B60040E0-BCF3-11D1-861D-0080C729264D"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), TypeIdentifier]
 	public interface IGetAppData
 	{
@@ -44,6 +60,17 @@ namespace COMSVCSLib
 		void GetApps(out uint nApps, [Out] IntPtr aAppData);
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		void GetAppData([In] uint idApp, out uint nCLSIDs, [Out] IntPtr aAppData);
+	}
+
+	[ComImport, Guid("4B2E958C-0393-11D1-B1AB-00AA00BA3258"), TypeIdentifier]
+	public interface MtsGrp
+	{
+		int Count { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+		/// <summary>
+		/// Hands back the events object of one running package as an IUnknown.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.InternalCall)]
+		void Item([In] int lIndex, [MarshalAs(UnmanagedType.IUnknown)] out object ppUnkDispatcher);
 	}
 
 	[StructLayout(LayoutKind.Sequential, Pack=4), TypeIdentifier("2a005c00-a5de-11cf-9e66-00aa00a3f464", "COMSVCSLib.appData")]

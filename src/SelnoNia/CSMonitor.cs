@@ -54,7 +54,7 @@ namespace SelnoNia
             {
                 // Element i lies at the base address plus i times the marshalled struct size. It
                 // is copied into a managed appData before it is used.
-                appData appinfo = (appData)Marshal.PtrToStructure(new IntPtr(ptrApps.ToInt32() + i*nSizeOfAppData), typeof(appData));
+                appData appinfo = (appData)Marshal.PtrToStructure(new IntPtr(ptrApps.ToInt64() + i*nSizeOfAppData), typeof(appData));
 
                 Console.Write("ID={0}", appinfo.m_idApp);
                 Console.Write(", PID={0}", appinfo.m_dwAppProcessId);
@@ -77,7 +77,7 @@ namespace SelnoNia
                 {
                      // CLSIDDATA marshals to 44 bytes, so the component at j = 2 is read from
                      // ptrCLSIDs + 88.
-                     CLSIDDATA clsidinfo = (CLSIDDATA)Marshal.PtrToStructure(new IntPtr(ptrCLSIDs.ToInt32() + j*nSizeOfCLSIDData), typeof(CLSIDDATA));
+                     CLSIDDATA clsidinfo = (CLSIDDATA)Marshal.PtrToStructure(new IntPtr(ptrCLSIDs.ToInt64() + j*nSizeOfCLSIDData), typeof(CLSIDDATA));
 
                      Console.WriteLine("\tCLSID={0}", clsidinfo.m_clsid.ToString());
                      Console.Write("\tBound={0}", clsidinfo.m_cBound);
@@ -118,7 +118,7 @@ namespace SelnoNia
         private static string GetPackageNameByPID(uint PID) {
             string packageName = "";
             MtsGrp grp = null;
-            Type type = Type.GetTypeFromProgID("mts.MtsGrp");
+            Type type = Type.GetTypeFromCLSID(new Guid("4B2E958D-0393-11D1-B1AB-00AA00BA3258"));
             object objGrp = Activator.CreateInstance(type);
             grp = (COMSVCSLib.MtsGrp)objGrp;
             
