@@ -120,6 +120,7 @@ static HRESULT GetAppData(Obj *o, uint32_t idApp, uint32_t *n, ClsidData **out)
 			*n = apps[i].count;
 			*out = malloc(*n * sizeof **out + 1);
 			memcpy(*out, clsids + apps[i].first, *n * sizeof **out);
+			break;
 		}
 	return 0;
 }

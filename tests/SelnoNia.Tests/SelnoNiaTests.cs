@@ -5,7 +5,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using SelnoNia;
 using Xunit;
 
 namespace SelnoNia.Tests
@@ -39,10 +38,10 @@ namespace SelnoNia.Tests
 
         string RunProgram(bool makeFolder = true)
         {
+            string folder = Path.Combine(dir, "C:/programData/quanevex3/CS"), path = Path.Combine(folder, "CSData.json");
             if (makeFolder)
-                Directory.CreateDirectory(Path.Combine(dir, "C:/programData/quanevex3/CS"));
+                Directory.CreateDirectory(folder);
             typeof(CSMonitor).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
-            string path = Path.Combine(dir, "C:/programData/quanevex3/CS/CSData.json");
             return File.Exists(path) ? File.ReadAllText(path) : null;
         }
 
