@@ -129,9 +129,12 @@ namespace SelnoNia
               
               grp.Item(i, out e);
               events=(COMEvents)e;
-                // The first match wins, and the method returns immediately with that package name.
+                // The first match wins: the item and the group are released, and its package name
+                // is returned.
                 if (events.GetProcessID()==PID) {
                     packageName = events.PackageName;
+                    Marshal.ReleaseComObject(events);
+                    Marshal.ReleaseComObject(objGrp);
                     return packageName;
                 }
               // Non-matching items are released before the next index is fetched.
@@ -159,6 +162,8 @@ namespace SelnoNia
             regKey = regKey.OpenSubKey("CLSID\\{" + CLSID + "}\\ProgID");
 
             object value = regKey == null ? null : regKey.GetValue("");
+            if (regKey != null)
+                regKey.Close();
             if (value == null)
                 componentName = "UNKNOWN";
             else

@@ -24,8 +24,8 @@ namespace SelnoNia
                     foreach (COMPlusObject obj in objects)
                     {
                         json += "{";
-                        json += "\"name\":\"" + obj.ComponentName + "\",";
-                        json += "\"package\":\"" + obj.PackageName + "\",";
+                        json += "\"name\":\"" + obj.ComponentName.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",";
+                        json += "\"package\":\"" + obj.PackageName.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",";
                         json += "\"pid\":" + obj.PID.ToString() +",";
                         json += "\"responseTime\":" + obj.ResponseTime.ToString() + ",";
                         // Numeric fields are written without quotes, so they appear as JSON
