@@ -120,7 +120,7 @@ namespace SelnoNia
             MtsGrp grp = null;
             Type type = Type.GetTypeFromCLSID(new Guid("4B2E958D-0393-11D1-B1AB-00AA00BA3258"));
             object objGrp = Activator.CreateInstance(type);
-            grp = (COMSVCSLib.MtsGrp)objGrp;
+            grp = (MtsGrp)objGrp;
             
             object e=null;
             COMEvents events=null;

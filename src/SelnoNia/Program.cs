@@ -2,7 +2,6 @@
  * Runs one COM+ statistics collection and writes the component records to a JSON file. Any
  * exception is printed to the console instead of escaping.
  */
-using COMSVCSLib;
 using System;
 using System.Collections;
 
